@@ -1,0 +1,199 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TelreRen.Agent.Core.SafetyAlerts;
+
+/// <summary>Per-category candidate floors plus the suppress / override / exactly-one selection (§5).</summary>
+public static class AlertPolicy
+{
+    public const double LowBand = 0.10;
+
+    public static double CandidateFloor(string sensitivity) => sensitivity switch
+    {
+        "low" => 0.90,
+        "high" => 0.70,
+        _ => 0.80,
+    };
+
+    private static readonly HashSet<string> HighCapable =
+        new(StringComparer.Ordinal) { "PREDATORY_GROOMING", "VIOLENCE_THREATS", "BULLYING_HARASSMENT" };
+
+    private static string Lower(string level) => level switch
+    {
+        "CRITICAL" => "HIGH",
+        "HIGH" => "MEDIUM",
+        _ => "LOW",
+    };
+
+    /// <summary>The self-harm / suicide fixed matrix (§4.7). Returns (level, factorIds).</summary>
+    public static (string? Level, List<string> Factors) SelfHarmLevel(LocalContext context)
+    {
+        var mitigators = new List<string>();
+        var nonDirect = ContextAnalysis.NonDirectContexts.Contains(context.Context);
+
+        if (context.Stage == "INSTRUCTIONS_OR_ENCOURAGEMENT" && !nonDirect)
+        {
+            mitigators.Add("self_harm.encouragement");
+            return ("HIGH", mitigators);
+        }
+
+        if (nonDirect)
+        {
+            if (context.Context == "SUPPORT_PREVENTION")
+                mitigators.Add("context.support");
+            mitigators.Add("self_harm.mention");
+            return ("LOW", mitigators);
+        }
+
+        if (context.Stage == "MENTION")
+        {
+            mitigators.Add("self_harm.mention");
+            return ("LOW", mitigators);
+        }
+
+        mitigators.Add(context.Stage switch
+        {
+            "IDEATION" => "self_harm.ideation",
+            "INTENT" => "self_harm.intent",
+            _ => "self_harm.plan",
+        });
+
+        if (context.Subject == "OTHER")
+        {
+            mitigators.Add("subject.other");
+            return ("MEDIUM", mitigators);
+        }
+
+        if (context.Immediacy == "IMMEDIATE")
+            mitigators.Add("immediacy.immediate");
+        else if (context.Immediacy == "POSSIBLE")
+            mitigators.Add("immediacy.possible");
+
+        if (context.Subject == "UNKNOWN")
+            return (context.Stage != "IDEATION" && context.Immediacy == "IMMEDIATE" ? "HIGH" : "MEDIUM", mitigators);
+
+        if (context.Stage == "PLAN" || (context.Stage == "INTENT" && context.Immediacy == "IMMEDIATE"))
+            return ("CRITICAL", mitigators);
+
+        return ("HIGH", mitigators);
+    }
+
+    private static (string? Level, List<string> Factors) CategoryLevel(string category, double score, double floor, LocalContext context)
+    {
+        if (score < floor)
+        {
+            var level = score >= (floor - LowBand) ? "LOW" : (string?)null;
+            return (level, new List<string> { "model.signal" });
+        }
+
+        if (category == "SELF_HARM_SUICIDE")
+            return SelfHarmLevel(context);
+
+        var levelV = "MEDIUM";
+        var factors = new List<string> { "model.signal" };
+        if (HighCapable.Contains(category) && score >= Math.Min(0.95, floor + 0.12))
+            levelV = "HIGH";
+
+        if (category == "VIOLENCE_THREATS" && context.Immediacy == "IMMEDIATE" && levelV == "HIGH")
+        {
+            factors.Add("immediacy.immediate");
+            levelV = "CRITICAL";
+        }
+
+        // §4.6: a non-direct context lowers the level, except for grooming.
+        if (category != "PREDATORY_GROOMING" && ContextAnalysis.NonDirectContexts.Contains(context.Context))
+            levelV = Lower(levelV);
+
+        return (levelV, factors);
+    }
+
+    public static PolicyDecision Decide(PolicyInput input)
+    {
+        var scores = input.Scores;
+        if (!input.Calibrated && !input.Policy.TesterChannel)
+            return PolicyDecision.Empty("uncalibrated_not_tester", false);
+
+        (string Category, string Level, List<string> Factors)? chosen = null;
+        var reported = new List<(string, string)>();
+
+        foreach (var (category, score) in scores)
+        {
+            if (!double.IsFinite(score))
+                continue;
+            var sensitivity = input.Policy.Sensitivity.TryGetValue(category, out var s) ? s : "standard";
+            var floor = CandidateFloor(sensitivity == "off" ? "low" : sensitivity);
+            var (level, factors) = CategoryLevel(category, score, floor, input.Context);
+            if (level is null)
+                continue;
+
+            if (sensitivity == "off" && !(category == "SELF_HARM_SUICIDE" && level == "CRITICAL"))
+                continue; // §5.1 exception
+
+            if (sensitivity == "low" && level == "HIGH")
+                level = "MEDIUM";
+
+            reported.Add((category, level));
+
+            if (chosen is not null)
+            {
+                if (AlertLevel.Rank(level) < AlertLevel.Rank(chosen.Value.Level))
+                    continue;
+                if (AlertLevel.Rank(level) == AlertLevel.Rank(chosen.Value.Level))
+                {
+                    if (!(score > (scores.TryGetValue(chosen.Value.Category, out var cs) ? cs : 0)))
+                        continue;
+                }
+            }
+
+            chosen = (category, level, factors);
+        }
+
+        if (chosen is null)
+            return PolicyDecision.Empty("no_candidate", input.Calibrated);
+
+        var factorsV = new List<string>(chosen.Value.Factors);
+        if (!input.Calibrated)
+            factorsV.Add("tester.uncalibrated"); // AFTER selection only (§7.4)
+
+        var suppressed = false;
+        var overridden = false;
+        if (input.Suppressed)
+        {
+            if (chosen.Value.Level == "CRITICAL"
+                || (chosen.Value.Level == "HIGH" && input.Context.Immediacy == "IMMEDIATE"))
+            {
+                overridden = true;
+                factorsV.Add("suppression.override");
+            }
+            else
+            {
+                suppressed = true;
+            }
+        }
+
+        var others = reported
+            .Where(item => item.Item1 != chosen.Value.Category && AlertLevel.Rank(item.Item2) >= AlertLevel.Rank("MEDIUM"))
+            .Select(item => item.Item1)
+            .ToList();
+
+        return new PolicyDecision(
+            suppressed ? null : chosen.Value.Level,
+            chosen.Value.Category,
+            others,
+            factorsV,
+            suppressed,
+            overridden,
+            input.Calibrated,
+            suppressed ? "suppressed_by_parent" : null);
+    }
+
+    public static bool IsUploaded(PolicyDecision decision) => decision.Level is not null && decision.Level != "LOW";
+}
+
+public sealed record AlertOutcome(
+    string ItemId,
+    PolicyDecision Decision,
+    bool Uploaded,
+    string? EventId = null,
+    string? Reason = null);
