@@ -1,26 +1,5 @@
 namespace TelreRen.Agent.Core;
 
-/// <summary>
-/// Underlying numbers follow declaration order, so reordering or inserting members changes any
-/// stored or transmitted integer values.
-/// </summary>
-public enum DomainDecision
-{
-    ExplicitAllow,
-    TemporaryAllow,
-    ExplicitBlock,
-    PlatformBlock,
-    CategoryBlock,
-    CategoryAlert,
-    SafeSearchRedirect,
-    RestrictedModeRedirect,
-    EncryptedDnsBlock,
-    DefaultAllow,
-    NotOnAllowlist,
-}
-
-public enum DomainAction { Allow, Block, Rewrite }
-
 public enum EnforcementReason
 {
     Allowed,

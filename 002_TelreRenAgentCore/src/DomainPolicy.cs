@@ -1,6 +1,10 @@
 namespace TelreRen.Agent.Core;
 
 /// <summary>How an effective rule set's verdict was reached.</summary>
+/// <remarks>
+/// Underlying numbers follow declaration order, so reordering or inserting members changes any
+/// stored or transmitted integer values.
+/// </remarks>
 public enum DomainDecision
 {
     ExplicitAllow,

@@ -36,6 +36,16 @@ public interface IImageCategoryModel<in TImage>
     ImageCategoryScore Score(TImage image);
 }
 
+/// One model's score for an image: its category and its value.
+public sealed record ImageCategoryScore(string Category, double Value);
+
+/// A category's standing in the registry: whether a model supports it, and which.
+public sealed record ImageCategoryStatus(
+    string Category, string State, string? ModelId, bool Calibrated, bool LicenseCleared, string? Reason);
+
+/// One category's verdict for one image: scored, unreadable or unsupported.
+public sealed record ImageCategoryResult(string Category, string State, ImageCategoryScore? Score);
+
 /// String values for the two image category states.
 public static class ImageCategoryState
 {

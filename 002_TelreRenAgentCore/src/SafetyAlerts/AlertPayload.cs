@@ -23,7 +23,7 @@ public sealed record AlertPayload
     [JsonPropertyName("modelIds")] public IReadOnlyList<string> ModelIds { get; init; } = Array.Empty<string>();
     [JsonPropertyName("refs")] public IReadOnlyDictionary<string, string> Refs { get; init; } = new Dictionary<string, string>();
     [JsonPropertyName("contextExpandable")] public bool ContextExpandable { get; init; }
-    [JsonPropertyName("media")] public AlertMedia Media { get; init; } = new();
+    [JsonPropertyName("media")] public AlertMedia Media { get; init; } = new("none");
 
     public static readonly JsonSerializerOptions Json = new JsonSerializerOptions
     {
