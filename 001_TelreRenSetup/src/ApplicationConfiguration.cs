@@ -6,6 +6,9 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
+        // On .NET Framework the same setting is App.config's DpiAwareness.
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
     }
 }

@@ -18,7 +18,7 @@ internal static class SelfTest
     {
         var report = new StringBuilder();
         var failures = 0;
-        if (!Console.IsOutputRedirected)
+        if (!Console.IsOutputRedirected && Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             // A GUI-subsystem executable has no console of its own; attach to the parent process so `--self-test`
             // prints to the terminal the test runner reads. Redirected output (CI) still goes to the file alone.
@@ -117,7 +117,7 @@ internal static class SelfTest
 
             Check("install plan runs start to finish (dry run)", () =>
             {
-                var installer = new Installer(system, new InstallOptions("https://telreren-api.example", EnableFiltering: true, payload, SourcePath: @"C:\Downloads\TelreRenSetup.exe", "1.0.0"));
+                var installer = new Installer(system, new InstallOptions("https://telreren-api.example", FilterInternet: true, payload, SetupExecutable: @"C:\Downloads\TelreRenSetup.exe", "1.0.0"));
                 foreach (var step in installer.Steps)
                 {
                     var outcome = step.Run(CancellationToken.None).GetAwaiter().GetResult();
@@ -139,7 +139,7 @@ internal static class SelfTest
 
             Check("uninstall plan runs start to finish (dry run, link kept)", () =>
             {
-                var uninstaller = new Uninstaller(system, removeLinkAgent: false);
+                var uninstaller = new Uninstaller(system, removeLink: false);
                 foreach (var step in uninstaller.Steps)
                 {
                     var outcome = step.Run(CancellationToken.None).GetAwaiter().GetResult();

@@ -48,7 +48,7 @@ internal sealed class DryRunSetupSystem : ISetupSystem
     {
         WrittenAt = DateTimeOffset.UtcNow,
         Age = TimeSpan.FromSeconds(1),
-        State = "Unenrolled",
+        AgentState = "Unenrolled",
         DnsPort = 53,
         DnsIPv6 = true,
     };
@@ -145,7 +145,7 @@ internal sealed class DryRunSetupSystem : ISetupSystem
 
     public void WriteUninstallEntry(IReadOnlyDictionary<string, object> values)
     {
-        UninstallEntry = new(values, StringComparer.OrdinalIgnoreCase);
+        UninstallEntry = values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         Note($"write HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TelreRen ({string.Join(", ", values.Keys)})");
     }
 

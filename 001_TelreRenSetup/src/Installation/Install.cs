@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text.Json;
 using TelreRen.Agent.Windows;
-using TelreRen.Setup.Acceptance;
-using TelreRen.Setup.Diagnostics;
 
 namespace TelreRen.Setup.Installation;
 

@@ -111,7 +111,7 @@ internal sealed class Installer
     {
         var state = _system.QueryService();
 
-        if (state != ServiceState.NotInstalled)
+        if (state != ServiceState.Missing)
         {
             _log("Stopping the TelreRen service that is already installed.");
 
@@ -133,7 +133,7 @@ internal sealed class Installer
             _system.Kill(process.ProcessId, TimeSpan.FromSeconds(30));
         }
 
-        if (state != ServiceState.NotInstalled)
+        if (state != ServiceState.Missing)
         {
             // Try to remove the old registration even when it stopped on its own: left behind it breaks a
             // repair the moment anything changes, and a clean delete is the only path back to working.
@@ -144,7 +144,7 @@ internal sealed class Installer
             await _system.DelayAsync(TimeSpan.FromSeconds(1), cancellation).ConfigureAwait(false);
         }
 
-        return StepOutcome.Done(state == ServiceState.NotInstalled && running.Count == 0
+        return StepOutcome.Done(state == ServiceState.Missing && running.Count == 0
             ? null
             : $"{running.Count} process(es) stopped");
     }
@@ -345,7 +345,7 @@ internal sealed class Installer
     {
         var imagePath = Path.Combine(_system.InstallDirectory, "telreren-service.exe");
 
-        if (_system.QueryService() == ServiceState.NotInstalled)
+        if (_system.QueryService() == ServiceState.Missing)
         {
             var created = _system.Run(ServiceCommands.Sc, ServiceCommands.Create(imagePath), TimeSpan.FromSeconds(30));
 
@@ -458,7 +458,7 @@ internal sealed class Installer
 
         if (status is null || !status.Running || status.DnsPort != 53)
         {
-            SitesProblem = status is not null && status.Running && status.DnsPort > 0 ? FilterProblem.WrongPort : FilterProblem.NotListening;
+            SitesProblem = status is not null && status.Running && status.DnsPort > 0 ? FilterProblem.OtherPort : FilterProblem.NotListening;
             SitesProblemDetail = status is not null && status.Running && status.DnsPort > 0 ? status.DnsPort.ToString(CultureInfo.InvariantCulture) : null;
             return StepOutcome.Warn(status is not null && status.Running && status.DnsPort > 0
                 ? $"The site filter is listening on port {status.DnsPort}, not 53, so this computer's DNS was NOT changed. Sites are not filtered."

@@ -5,8 +5,6 @@ namespace TelreRen.Setup.Installation;
 internal sealed record SetupStep(string Id, string TextKey, Func<CancellationToken, Task<StepOutcome>> Run);
 
 // What a step decided, and what the screen is to say happened afterwards.
-internal enum StepStatus { Done, Warning, Failed, Skipped }
-
 internal sealed record StepOutcome(StepStatus Status, string? Detail = null)
 {
     public static StepOutcome Done(string? detail = null) => new(StepStatus.Done, detail);

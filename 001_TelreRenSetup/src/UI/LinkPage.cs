@@ -104,7 +104,7 @@ internal sealed class LinkPage : WizardPage
                 Linked(Strings.Get("link.linked"), restart: true);
                 _polling.Cancel();
             }),
-            OnActivated = () => OnUi(() => Linked(Strings.Get("link.activated"), restart: false)),
+            OnActivated = () => OnUi(() => Linked(Strings.Get("link.already"), restart: false)),
             OnStatus = status =>
             {
                 if (status.State == AgentState.Waiting)
@@ -128,7 +128,7 @@ internal sealed class LinkPage : WizardPage
         {
             if (!token.IsCancellationRequested)
             {
-                OnUi(() => Failed(Strings.Format("link.unreachable", Context.ApiUrl)));
+                OnUi(() => Failed(Strings.Format("link.offline", Context.ApiUrl)));
             }
         }
     }

@@ -1,4 +1,3 @@
-using TelreRen.Localization;
 using TelreRen.Setup.Installation;
 
 namespace TelreRen.Setup.UI;

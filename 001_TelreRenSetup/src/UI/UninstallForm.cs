@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using TelreRen.Localization;
 using TelreRen.Setup.Installation;
 
 namespace TelreRen.Setup.UI;

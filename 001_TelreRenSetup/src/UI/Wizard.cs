@@ -1,5 +1,4 @@
 using TelreRen.Agent.Windows;
-using TelreRen.Localization;
 using TelreRen.Setup.Installation;
 
 namespace TelreRen.Setup.UI;
