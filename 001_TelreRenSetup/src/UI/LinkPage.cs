@@ -88,7 +88,8 @@ internal sealed class LinkPage : WizardPage
         _status.Text = Strings.Get("link.starting");
         _again.Visible = false;
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        var host = new AgentHost(Context.ApiUrl, http: http, pollIntervalSeconds: 2);
+        var host = new AgentHost(Context.ApiUrl, http: http, pollIntervalSeconds: 2,
+            settings: AgentSettings.Load(Path.Combine(Context.System.DataDirectory, "settings.json")));
         var observer = new ActionObserver
         {
             OnCodeIssued = (start, _) => OnUi(() =>
