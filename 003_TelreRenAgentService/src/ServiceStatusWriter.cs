@@ -80,6 +80,7 @@ public sealed class ServiceStatusWriter : BackgroundService
                         line.Category, line.State, line.ModelId, line.Calibrated, line.LicenseCleared, line.Reason))
                     .ToArray(),
                 DnsPort = forwarder.Port,
+                DnsIPv6 = forwarder.ListeningIPv6,
                 ActiveDesktopSessions = sessions.Present.Select(item => item.Session).ToArray(),
                 // Which browsers' private-window switches this service currently holds open.
                 PrivateWindowsOpen = browserPolicies.Current.ToArray(),

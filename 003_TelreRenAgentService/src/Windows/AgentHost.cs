@@ -51,6 +51,8 @@ public sealed partial class AgentHost
 
     public AgentSettings Settings { get; }
 
+    public TimeSpan PollInterval => _poll;
+
     public AgentStatus Status { get; private set; }
 
     private void Report(ActionObserver? observer, AgentState state, string? error = null)
