@@ -30,8 +30,15 @@ public sealed partial class AgentHost : IAlertApi
     /// <summary>Raised whenever a plan is taken into force, so that what it rules (the browsers' private windows) follows.</summary>
     public event Action<EnforcementPlan>? PlanApplied;
 
-    /// <summary>The on-device text model; null while none is installed.</summary>
-    public ITextScorer? TextScorer { get; private set; }
+    /// <summary>Raised with each monitoring state the server sends, so that its context requests are answered.</summary>
+    public event Action<MonitoringState>? MonitoringApplied;
+
+    private Lazy<ITextScorer?>? _textScorer;
+
+    /// <summary>The on-device text model in settings.text_model_dir, else in the models folder's text directory;
+    /// null while none is installed.</summary>
+    public ITextScorer? TextScorer => (_textScorer ??= new(() =>
+        OnnxTextScorer.Open(Settings.TextModelDir ?? Path.Combine(ModelLocations.DefaultRoot, "text")))).Value;
 
     public ImageTextReader ImageTextReader { get; } = new();
 
@@ -77,6 +84,7 @@ public sealed partial class AgentHost : IAlertApi
         }
         Keep(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync(cancellation).ConfigureAwait(false));
         Monitoring = await MonitoringAsync(cancellation).ConfigureAwait(false);
+        MonitoringApplied?.Invoke(Monitoring);
         if (Status.State != AgentState.Active) Report(observer, AgentState.Active);
     }
 

@@ -164,21 +164,3 @@ public sealed class TextSafetyPipeServer(IBrowserTextSafety safety, string pipeN
         return new JsonObject { ["id"] = id, ["state"] = verdict.State, ["alerted"] = verdict.Alerted };
     }
 }
-
-/// <summary>The service's text-safety layer: a text is checked only while monitoring is active and its surface's
-/// area is consented, and is scored by the installed text model.</summary>
-public sealed class TextSafety(AgentHost host) : IBrowserTextSafety
-{
-    public BrowserTextVerdict Check(string text, string surface)
-    {
-        var state = host.Monitoring;
-        if (!state.MonitoringActive || !MonitoringAreas.IsConsented(state, MonitoringAreas.ForSurface(surface)))
-            return new BrowserTextVerdict("not_monitoring", false);
-
-        var result = TextScoring.Score(host.TextScorer, [(Guid.NewGuid().ToString("N"), text)], state.TesterChannel).Single();
-        if (result.Degraded is { } reason)
-            return new BrowserTextVerdict(reason == "text_runtime_unavailable" ? "unavailable" : "degraded", false);
-
-        return new BrowserTextVerdict("ok", false);
-    }
-}

@@ -24,7 +24,7 @@ builder.Services.AddSingleton(services =>
 });
 builder.Services.AddSingleton(services => new DnsForwarder(services.GetRequiredService<AgentHost>(), DnsForwarder.RecordedUpstreams(data)));
 builder.Services.AddSingleton(services => new SessionPolicyServer(services.GetRequiredService<AgentHost>()));
-builder.Services.AddSingleton<IBrowserTextSafety>(services => new TextSafety(services.GetRequiredService<AgentHost>()));
+builder.Services.AddSingleton<IBrowserTextSafety>(services => new TextSafety(services.GetRequiredService<AgentHost>(), TextSafety.LocalStore(data)));
 builder.Services.AddSingleton(services => new TextSafetyPipeServer(services.GetRequiredService<IBrowserTextSafety>()));
 builder.Services.AddHostedService<AgentWorker>();
 builder.Services.AddHostedService<ModelSelfHeal>();

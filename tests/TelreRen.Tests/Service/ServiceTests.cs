@@ -184,7 +184,7 @@ public class ServiceTests
     {
         var host = Unlinked();
         var pipe = "TelreRen.Test." + Guid.NewGuid().ToString("N");
-        await using var server = new TextSafetyPipeServer(new TextSafety(host), pipe);
+        await using var server = new TextSafetyPipeServer(new TextSafety(host, new MemoryAlertStore()), pipe);
         server.Start();
         var keep = new List<IDisposable>();
         var ask = await Connect(pipe, keep);
