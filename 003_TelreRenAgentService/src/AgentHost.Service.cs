@@ -27,8 +27,9 @@ public sealed partial class AgentHost : IAlertApi
 
     public MonitoringState Monitoring { get; internal set; } = MonitoringState.Inactive;
 
-    /// <summary>Raised whenever a plan is taken into force, so that what it rules (the browsers' private windows) follows.</summary>
-    public event Action<EnforcementPlan>? PlanApplied;
+    /// <summary>Raised whenever a plan is taken into force, so that what it rules (the browsers' private windows) follows;
+    /// with null when the plan is dropped, so that what it ruled is put back.</summary>
+    public event Action<EnforcementPlan?>? PlanApplied;
 
     /// <summary>Raised with each monitoring state the server sends, so that its context requests are answered.</summary>
     public event Action<MonitoringState>? MonitoringApplied;
@@ -78,6 +79,7 @@ public sealed partial class AgentHost : IAlertApi
             Settings.Save();
             Plan = null;
             File.Delete(PlanPath);
+            PlanApplied?.Invoke(null);
             Monitoring = MonitoringState.Inactive;
             Report(observer, AgentState.Released);
             return;

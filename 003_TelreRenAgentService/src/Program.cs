@@ -19,7 +19,7 @@ builder.Services.AddSingleton(services =>
     var settings = services.GetRequiredService<AgentSettings>();
     var browsers = services.GetRequiredService<BrowserPolicyManager>();
     var host = new AgentHost(settings.Api, settings: settings);
-    host.PlanApplied += plan => browsers.ApplyPrivateBrowsing(plan.Web.BlockPrivateBrowsing);
+    host.PlanApplied += plan => browsers.ApplyPrivateBrowsing(plan is null ? false : plan.Web.BlockPrivateBrowsing);
     return host;
 });
 builder.Services.AddSingleton(services => new DnsForwarder(services.GetRequiredService<AgentHost>(), DnsForwarder.RecordedUpstreams(data)));

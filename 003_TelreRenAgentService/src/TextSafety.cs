@@ -39,7 +39,7 @@ public sealed class TextSafety : IBrowserTextSafety
             return new BrowserTextVerdict("not_monitoring", false);
 
         var now = DateTimeOffset.UtcNow;
-        var item = new TextItem(Guid.NewGuid().ToString("N"), text, now.ToUnixTimeMilliseconds());
+        var item = new TextItem(Guid.NewGuid().ToString("N"), text, now.ToUnixTimeMilliseconds(), "child");
         var result = TextScoring.Score(_host.TextScorer, [(item.Id, item.Text)], state.TesterChannel).Single();
         if (result.Degraded is { } reason)
             return new BrowserTextVerdict(reason == "text_runtime_unavailable" ? "unavailable" : "degraded", false);

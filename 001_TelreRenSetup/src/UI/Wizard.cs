@@ -88,6 +88,7 @@ internal abstract class WizardPage : UserControl
     {
         Text = text,
         AutoSize = true,
+        UseMnemonic = false,
         Margin = new Padding(0, 0, 0, 12),
         Font = bold ? new Font(SystemFonts.MessageBoxFont ?? DefaultFont, FontStyle.Bold) : SystemFonts.MessageBoxFont,
     };

@@ -92,7 +92,7 @@ public class ServiceTests
         var folder = Temp();
         var (host, device) = await Linked(stub, folder);
         var browsers = new BrowserPolicyManager(new InMemoryPolicyRegistry(), Path.Combine(folder, "before.json"), Path.Combine(folder, "service.json"));
-        host.PlanApplied += plan => browsers.ApplyPrivateBrowsing(plan.Web.BlockPrivateBrowsing);
+        host.PlanApplied += plan => browsers.ApplyPrivateBrowsing(plan is null ? false : plan.Web.BlockPrivateBrowsing);
         stub.Call(HttpMethod.Put, $"/parent/devices/{device}/plan", """{"app_rules":[{"package_name":"game.exe","action":"block"}],"web":{"block_private_browsing":true}}""");
         stub.Call(HttpMethod.Put, $"/parent/devices/{device}/monitoring", """{"monitoring_active":true,"tester_channel":true}""");
 
@@ -115,6 +115,8 @@ public class ServiceTests
         await host.SyncAsync(null, CancellationToken.None);
         Assert.Empty(browsers.Current);
 
+        stub.Call(HttpMethod.Put, $"/parent/devices/{device}/plan", """{"web":{"block_private_browsing":true}}""");
+        await host.SyncAsync(null, CancellationToken.None);
         stub.Call(HttpMethod.Delete, "/parent/devices/" + device);
         AgentStatus? status = null;
         await host.SyncAsync(new ActionObserver { OnStatus = s => status = s }, CancellationToken.None);
@@ -122,6 +124,8 @@ public class ServiceTests
         Assert.Null(host.Plan);
         Assert.Null(AgentSettings.Load(Path.Combine(folder, "settings.json")).Pair);
         Assert.False(File.Exists(Path.Combine(folder, "plan.json")));
+        Assert.Empty(browsers.Current);
+        Assert.False(File.Exists(Path.Combine(folder, "service.json")));
     }
 
     [Fact]
