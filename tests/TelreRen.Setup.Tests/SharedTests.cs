@@ -1,6 +1,10 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using TelreRen.Agent.Windows;
 using TelreRen.Setup.Installation;
+using TelreRen.Setup.UI;
 using TelreRen.Tests;
 
 namespace TelreRen.Setup.Tests;
@@ -46,6 +50,17 @@ public class SharedTests
         stranger.Pair = new Pairing("nobody", "not-a-token");
         await new AgentHost(stub.Url, settings: stranger).LinkAsync(new ActionObserver { OnStatus = status => last = status }, CancellationToken.None);
         Assert.Equal(new AgentStatus(AgentState.Stopped, AgentHost.NotRecognisedMessage), last);
+
+        // A server that takes the request and never answers: the page's 15 s timeout is a failure it offers to try again.
+        WindowsFormsSynchronizationContext.AutoInstall = false; // no message loop here to take the page's continuations
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var api = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port;
+        var page = new LinkPage(new WizardContext { System = new DryRunSetupSystem(), ApiUrl = api });
+        await page.EnterAsync();
+        silent.Stop();
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+        Assert.Contains(All(page), control => control.Text == Strings.Format("link.offline", api));
     }
 
     [Fact]

@@ -122,7 +122,7 @@ internal sealed class LinkPage : WizardPage
         {
             await host.LinkAsync(observer, token).ConfigureAwait(true);
         }
-        catch (Exception ex) when (ex is TaskCanceledException or OperationCanceledException)
+        catch (Exception ex) when ((ex is TaskCanceledException or OperationCanceledException) && token.IsCancellationRequested)
         {
         }
         catch (Exception)
