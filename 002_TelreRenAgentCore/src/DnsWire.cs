@@ -143,6 +143,7 @@ public static class DnsWire
     {
         var question = query.Question is null ? [] : query.Raw[12..query.Question.End];
         var header = Header(query.TransactionId, query.Flags, rcode, 0);
+        BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(4), (ushort)(question.Length == 0 ? 0 : 1));
         var reply = new byte[header.Length + question.Length];
         header.CopyTo(reply, 0);
         question.CopyTo(reply.AsSpan(header.Length));

@@ -104,7 +104,7 @@ public sealed record EnforcementPlan
             {
                 foreach (var day in raw.EnumerateArray())
                 {
-                    if (day.TryGetInt32(out var value) && value is >= 1 and <= 7)
+                    if (day.ValueKind == JsonValueKind.Number && day.TryGetInt32(out var value) && value is >= 1 and <= 7)
                     {
                         days.Add(value);
                     }

@@ -89,7 +89,7 @@ public sealed record ImageModelCard
     public static (ImageModelCard? Card, Refusal? Refusal) Read(string json)
     {
         JsonElement root;
-        try { root = JsonDocument.Parse(json).RootElement.Clone(); }
+        try { using var document = JsonDocument.Parse(json); root = document.RootElement.Clone(); }
         catch (JsonException ex) { return (null, new Refusal($"the model card is not readable: {ex.Message}")); }
         if (root.ValueKind != JsonValueKind.Object) return (null, new Refusal("the model card is not an object"));
 
@@ -163,7 +163,8 @@ public sealed record ImageModelCard
     {
         var evaluated = $"{Name} {Version} ({Licence})";
         var origin = Measured.EvaluatedOn;
-        return $"Checked on this computer by {evaluated}, which was measured at {Measured.Accuracy:P1} accuracy on {origin}. It can be wrong.";
+        var accuracy = Measured.Accuracy is { } value ? $"at {value:P1} accuracy " : "";
+        return $"Checked on this computer by {evaluated}, which was measured {accuracy}on {origin}. It can be wrong.";
     }
 
     private static string? Text(JsonElement parent, string name)

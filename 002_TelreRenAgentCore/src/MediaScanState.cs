@@ -175,7 +175,8 @@ public sealed class MediaScanState
         if (!File.Exists(path)) return state;
         try
         {
-            var root = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            var root = document.RootElement;
             var sweep = root.TryGetProperty("sweep", out var s) && s.TryGetInt32(out var sv) ? sv : 0;
             var index = root.TryGetProperty("checkpoint_index", out var idx) && idx.TryGetInt32(out var iv) ? iv : 0;
             var digest = root.TryGetProperty("checkpoint_digest", out var cd) && cd.ValueKind == JsonValueKind.String

@@ -35,7 +35,7 @@ public sealed class SourceDeletions
     private string _path;
     private int _capacity;
     private readonly object _gate = new();
-    private readonly Dictionary<string, Link> _reported = new(StringComparer.Ordinal);
+    private readonly OrderedDictionary<string, Link> _reported = new(StringComparer.Ordinal);
     private readonly List<SourceTombstone> _graves = new();
 
     private int _sweepNumber = -1;

@@ -40,7 +40,7 @@ public static class VideoSamplingPlan
         long start = durationMs * 5 / 100;
         long spanMs = durationMs * 95 / 100 - start;
         long byClock = 1 + spanMs / IntervalMs;
-        int count = (int)Math.Max(MinFrames, Math.Min(maxFrames, byClock));
+        int count = (int)Math.Min(maxFrames, Math.Max(MinFrames, byClock));
         var result = new List<long>(count);
         for (int index = 0; index < count; index++)
         {
