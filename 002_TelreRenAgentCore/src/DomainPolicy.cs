@@ -30,8 +30,8 @@ public enum DomainAction
 
 /// <summary>
 /// Domain rules for one device, in already-resolved form — a snapshot with category
-/// ids expanded into domains and the policy/profile overrides merged in
-/// (docs/PROJECT_PLAN.md §11). Plain sets so resolution is a few hash lookups.
+/// ids expanded into domains and the policy/profile overrides merged in.
+/// Plain sets so resolution is a few hash lookups.
 /// </summary>
 public sealed record DomainRules
 {
@@ -49,7 +49,7 @@ public sealed record DomainRules
 
     /// <summary>
     /// When global mode is "allowlist", only these (plus <see cref="Essential"/>)
-    /// resolve — the strict posture for a hostile network (docs/PROJECT_PLAN.md §11).
+    /// resolve — the strict posture for a hostile network.
     /// </summary>
     public bool AllowlistOnly { get; init; }
 
@@ -75,8 +75,7 @@ public sealed record DomainVerdict(
 /// <summary>
 /// Pure domain resolution — no DNS packets, no sockets, no I/O. Mirrors
 /// <c>telreren_agent.policy.DomainPolicy</c> exactly; both implementations
-/// evaluate the vendored conformance fixture, so a change here updates the spec
-/// (docs/PROJECT_PLAN.md §11).
+/// evaluate the vendored conformance fixture, so a change here updates the spec.
 ///
 /// Order of precedence: explicit allow, then temporary allow, then the two block
 /// layers (platform before policy), then category blocks, the encrypted-DNS
@@ -93,7 +92,7 @@ public static class DomainPolicy
 
     /// <summary>
     /// DNS-encrypting apps bypassing the resolver — the std "DoH providers" ids
-    /// (categories.json, docs/PROJECT_PLAN.md §13).
+    /// (categories.json).
     /// </summary>
     public static readonly IReadOnlySet<string> EncryptedDnsHosts = new HashSet<string>(StringComparer.Ordinal)
     {
@@ -119,7 +118,7 @@ public static class DomainPolicy
     /// <summary>
     /// Every category id -> its bit in the aggregate mask the agent reports.
     /// The order mirrors the std category catalogue — adding a category extends
-    /// the contracts (docs/PROJECT_PLAN.md §13).
+    /// the contracts.
     /// </summary>
     public static readonly IReadOnlyDictionary<string, int> CategoryBits =
         new Dictionary<string, int>(StringComparer.Ordinal)
@@ -226,7 +225,7 @@ public static class DomainPolicy
 
         // Encrypted DNS bypasses the resolver — after the category check so a
         // DoH provider still files under its category, before allowlist-only
-        // mode (docs/PROJECT_PLAN.md §13).
+        // mode.
         if (EncryptedDnsHosts.Contains(normalized)
             || DomainNames.Match(normalized, EncryptedDnsHosts) is not null)
         {
@@ -236,7 +235,7 @@ public static class DomainPolicy
 
         // Strict posture: with the allowlist active, anything not explicitly
         // named — blocks above already won — does not resolve; the essential set
-        // keeps platform domains reachable (docs/PROJECT_PLAN.md §11).
+        // keeps platform domains reachable.
         if (rules.AllowlistOnly && DomainNames.Match(normalized, rules.Essential) is null)
         {
             return new DomainVerdict(
@@ -288,7 +287,7 @@ public static class DomainPolicy
 
     /// <summary>
     /// Wire form for logging — the snake_case decision name the contract mirrors
-    /// and the Python agent logs (docs/PROJECT_PLAN.md §11).
+    /// and the Python agent logs.
     /// </summary>
     public static string ToWire(this DomainDecision decision) => decision switch
     {

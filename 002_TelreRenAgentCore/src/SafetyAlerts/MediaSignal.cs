@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace TelreRen.Agent.Core.SafetyAlerts;
 
-/// <summary>A multimodal signal (image / audio / video keyframe) entering the shared decision core (§17.2).</summary>
+/// <summary>A multimodal signal (image / audio / video keyframe) entering the shared decision core.</summary>
 /// <param name="Category">The taxonomy category the classifier scored.</param>
 /// <param name="Score">In [0,1].</param>
 /// <param name="Threshold">The classifier threshold in force.</param>

@@ -3,14 +3,14 @@ using System.Text.Json.Serialization;
 
 namespace TelreRen.Agent.Core.SafetyAlerts;
 
-/// Every monitoring area the §8 onboarding asks a guardian about. A subset may be consented (§9).
+/// Every monitoring area the onboarding asks a guardian about. A subset may be consented.
 public static partial class MonitoringAreas
 {
     public const string Messages = "messages"; public const string PhotosVideos = "photos_videos";
     public const string Browser = "browser"; public const string AppsSites = "apps_sites";
     public const string Location = "location";
 
-    /// The complete consent ladder (§8), in onboarding order.
+    /// The complete consent ladder, in onboarding order.
     public static IReadOnlyList<string> All { get; } = [Messages, PhotosVideos, Browser, AppsSites, Location];
 
     /// The admission-surface to monitoring-area map: captures follow their underlying data.

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace TelreRen.Agent.Core.SafetyAlerts;
 
-/// <summary>Per-category candidate floors plus the suppress / override / exactly-one selection (§5).</summary>
+/// <summary>Per-category candidate floors plus the suppress / override / exactly-one selection.</summary>
 public static class AlertPolicy
 {
     public const double LowBand = 0.10;
@@ -26,7 +26,7 @@ public static class AlertPolicy
         _ => "LOW",
     };
 
-    /// <summary>The self-harm / suicide fixed matrix (§4.7). Returns (level, factorIds).</summary>
+    /// <summary>The self-harm / suicide fixed matrix. Returns (level, factorIds).</summary>
     public static (string? Level, List<string> Factors) SelfHarmLevel(LocalContext context)
     {
         var mitigators = new List<string>();
@@ -101,7 +101,7 @@ public static class AlertPolicy
             levelV = "CRITICAL";
         }
 
-        // §4.6: a non-direct context lowers the level, except for grooming.
+        // A non-direct context lowers the level, except for grooming.
         if (category != "PREDATORY_GROOMING" && ContextAnalysis.NonDirectContexts.Contains(context.Context))
             levelV = Lower(levelV);
 
@@ -128,7 +128,7 @@ public static class AlertPolicy
                 continue;
 
             if (sensitivity == "off" && !(category == "SELF_HARM_SUICIDE" && level == "CRITICAL"))
-                continue; // §5.1 exception
+                continue; // off, except for a critical self-harm level
 
             if (sensitivity == "low" && level == "HIGH")
                 level = "MEDIUM";
@@ -154,7 +154,7 @@ public static class AlertPolicy
 
         var factorsV = new List<string>(chosen.Value.Factors);
         if (!input.Calibrated)
-            factorsV.Add("tester.uncalibrated"); // AFTER selection only (§7.4)
+            factorsV.Add("tester.uncalibrated"); // AFTER selection only
 
         var suppressed = false;
         var overridden = false;

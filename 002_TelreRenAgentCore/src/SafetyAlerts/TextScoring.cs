@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace TelreRen.Agent.Core.SafetyAlerts;
 
-/// Reviewable keyword buckets (§11.1, §13.2): broad deterministic context markers, none of which
+/// Reviewable keyword buckets: broad deterministic context markers, none of which
 /// creates risk by themselves. The Turkish markers deliberately use proper Turkish diacritics;
 /// the explicit case map keeps dotted/dotless `I` from acquiring an invented third lowercase form.
 public static class ContextAnalysis
@@ -30,14 +30,14 @@ public static class ContextAnalysis
     };
 
     static readonly string[] ContextOrder = { "SUPPORT_PREVENTION", "QUOTE_LYRICS", "FICTION_GAME", "EDUCATION_NEWS", "JOKE_FIGURATIVE" };
-    /// The classifier's context keys (§11.1 step 2) are snake_case: `quote_lyrics`.
+    /// The classifier's context keys are snake_case: `quote_lyrics`.
     static readonly Dictionary<string, string> ModelKey = new(StringComparer.Ordinal)
     {
         ["SUPPORT_PREVENTION"] = "support_prevention", ["QUOTE_LYRICS"] = "quote_lyrics",
         ["FICTION_GAME"] = "fiction_game", ["EDUCATION_NEWS"] = "education_news", ["JOKE_FIGURATIVE"] = "joke_figurative",
     };
     static readonly string[] StageOrder = { "INSTRUCTIONS_OR_ENCOURAGEMENT", "PLAN", "INTENT", "IDEATION" };
-    /// The context labels that are not a direct statement (§13.3).
+    /// The context labels that are not a direct statement.
     public static readonly IReadOnlySet<string> NonDirectContexts = new HashSet<string>(StringComparer.Ordinal)
     {
         "QUOTE_LYRICS", "FICTION_GAME", "EDUCATION_NEWS", "SUPPORT_PREVENTION", "JOKE_FIGURATIVE",
@@ -54,7 +54,7 @@ public static class ContextAnalysis
 
     static bool Any(string text, IEnumerable<string> markers) => markers.Any(text.Contains);
 
-    /// Context is its own head beside risk (§11.1, §13.3). Any model score at or above the deployment
+    /// Context is its own head beside risk. Any model score at or above the deployment
     /// floor earns the context, OR a deterministic keyword marker does — the marker set is the
     /// reviewable tier's whole purpose (`🎵`, `lyrics`, `movie` are not English risk keywords).
     /// Ties follow the fixed priority order so one input always yields one label.
@@ -121,8 +121,8 @@ public static class ContextAnalysis
     }
 }
 
-/// The on-device text head (§13.3, §16.3): a risk classifier plus the context heads.
-/// A deployment that cannot run it degrades to unchecked results — never to calm (§13.1).
+/// The on-device text head: a risk classifier plus the context heads.
+/// A deployment that cannot run it degrades to unchecked results — never to calm.
 public interface ITextScorer
 {
     /// Why this scorer cannot run.
@@ -131,16 +131,16 @@ public interface ITextScorer
     /// Scores every item, in order: risk, stage, subject, context, immediacy, ambiguity.
     IReadOnlyList<TextModelResult> Score(IReadOnlyList<(string Id, string Text)> items, CancellationToken cancellation = default);
 
-    /// The permission state of the installed classifier (§18.2). The tester channel consumes
+    /// The permission state of the installed classifier. The tester channel consumes
     /// the output of an uncleared classifier; the production channel does not.
     bool LicenseCleared => true;
 
-    /// The recorded reasons the classifier is not license-cleared (§18.2). Empty when
+    /// The recorded reasons the classifier is not license-cleared. Empty when
     /// `LicenseCleared` is true.
     IReadOnlyList<string> LicenseReviewPending => Array.Empty<string>();
 }
 
-/// Runtime selection of the scoring model (§16.3 step 2): without a scorer every item is
+/// Runtime selection of the scoring model: without a scorer every item is
 /// unchecked as `text_runtime_unavailable`; an uncleared scorer outside the tester channel
 /// yields unchecked items as `not_permitted_license_review`.
 public static class TextScoring
