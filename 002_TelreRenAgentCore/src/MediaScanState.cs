@@ -7,20 +7,20 @@ namespace TelreRen.Agent.Core;
 /// Which part of the uploads library has already been uploaded and the checkpoint
 /// for the traversal still to do.
 /// <para>
-/// The library outgrows the old flat walk&#39;s budget, and re-listing a
+/// The library outgrows the old flat walk's budget, and re-listing a
 /// deliberately-deleted file every cycle is the wrong defence. A path or a modified
 /// time under-identified a photo after a move or an import, so this remembers what
 /// was SUCCESSFULLY UPLOADED by a hash that survives both, and resumes the bounded
 /// traversal where the last window stopped. Kept per scope: a folder owns it only
 /// while syncing that folder, and a change of scope starts a fresh pass rather than
-/// inheriting another folder&#39;s history.
+/// inheriting another folder's history.
 /// </para>
 /// </summary>
 public sealed class MediaScanState
 {
     // Each entry is a 64-character lowercase SHA-256, so this holds the history in
     // a few MB while still covering the part of the library the scheduled sync
-    // actually walks. It is no longer the whole library&#39;s record &#8212; the
+    // actually walks. It is no longer the whole library's record — the
     // checkpoint is — so the set can stay an LRU rather than an all-time ledger.
     public const int MaxRemembered = 50_000;
 
@@ -61,7 +61,7 @@ public sealed class MediaScanState
     /// <summary>
     /// The folder the checkpoint and the set belong to. Empty when no folder is
     /// taking part. A change of scope invalidates both, because a fresh pass from
-    /// the other folder&#39;s position could silently skip the first folder&#39;s
+    /// the other folder's position could silently skip the first folder's
     /// whole remainder — the two libraries are disjoint, not repeats of one list.
     /// </summary>
     public string Scope { get; private set; } = string.Empty;
@@ -77,9 +77,9 @@ public sealed class MediaScanState
     /// <summary>
     /// Records what this folder walk is about to cover. A different folder than the
     /// last one invalidates every remembered upload and the checkpoint: resuming
-    /// another folder&#39;s traversal from here could skip this folder&#39;s whole
+    /// another folder's traversal from here could skip this folder's whole
     /// remainder, and reporting this folder as already uploaded would stop its new
-    /// photos ever appearing . Returns true when that invalidation happened.
+    /// photos ever appearing. Returns true when that invalidation happened.
     /// </summary>
     public bool UseScope(string scope)
     {

@@ -21,7 +21,7 @@ public sealed record TraversalCheckpoint(int Sweep, int Index, string? EntryDige
 }
 
 /// <summary>
-/// One sync&#39;s slice of the library, and where it ends.
+/// One sync's slice of the library, and where it ends.
 ///
 /// Entries are in a deterministic order per sweep — folders and then files, both
 /// in ordinal order — and capped, so one sync dials home at most a bounded number
@@ -58,7 +58,7 @@ public sealed record TraversalWindow(
 ///
 /// Each directory is listed once per sweep: its subdirectories, sorted ordinally,
 /// join the queue of directories still to list, and its files, sorted ordinally,
-/// are counted and dealt out. An entry&#39;s position is therefore how many files
+/// are counted and dealt out. An entry's position is therefore how many files
 /// the sweep met before it, and a later window resumes by counting that far and
 /// checking the remembered digest there. Drive-letter case and separator forms are
 /// normalised before directories are compared.

@@ -87,9 +87,9 @@ public static class UpdateDecision
     }
 
     /// <summary>
-    /// Compare two dotted versions. Only 1 to 4 fully numeric segments compare; <br/>
-    /// anything else stops the update rather than <br/>
-    /// comparing a string that might be newer. <br/>
+    /// Compare two dotted versions. Only 1 to 4 fully numeric segments compare;
+    /// anything else stops the update rather than
+    /// comparing a string that might be newer.
     /// </summary>
     public static int? Compare(string left, string right)
     {
@@ -114,10 +114,10 @@ public static class UpdateDecision
     }
 
     /// <summary>
-    /// True when this version's download already failed recently. <br/>
-    /// A version the agent has already tried once, inside the window, is left <br/>
-    /// until either the window passes or a newer release appears — so a bad <br/>
-    /// release can be corrected instead of retrying the same file every sweep. <br/>
+    /// True when this version's download already failed recently.
+    /// A version the agent has already tried once, inside the window, is left
+    /// until either the window passes or a newer release appears — so a bad
+    /// release can be corrected instead of retrying the same file every sweep.
     /// </summary>
     public static bool BackingOff(
         string version,
