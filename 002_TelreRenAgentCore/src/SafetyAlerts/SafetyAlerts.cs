@@ -29,30 +29,30 @@ public static class AlertPolicy
     /// <summary>The self-harm / suicide fixed matrix. Returns (level, factorIds).</summary>
     public static (string? Level, List<string> Factors) SelfHarmLevel(LocalContext context)
     {
-        var mitigators = new List<string>();
+        var factors = new List<string>();
         var nonDirect = ContextAnalysis.NonDirectContexts.Contains(context.Context);
 
         if (context.Stage == "INSTRUCTIONS_OR_ENCOURAGEMENT" && !nonDirect)
         {
-            mitigators.Add("self_harm.encouragement");
-            return ("HIGH", mitigators);
+            factors.Add("self_harm.encouragement");
+            return ("HIGH", factors);
         }
 
         if (nonDirect)
         {
             if (context.Context == "SUPPORT_PREVENTION")
-                mitigators.Add("context.support");
-            mitigators.Add("self_harm.mention");
-            return ("LOW", mitigators);
+                factors.Add("context.support");
+            factors.Add("self_harm.mention");
+            return ("LOW", factors);
         }
 
         if (context.Stage == "MENTION")
         {
-            mitigators.Add("self_harm.mention");
-            return ("LOW", mitigators);
+            factors.Add("self_harm.mention");
+            return ("LOW", factors);
         }
 
-        mitigators.Add(context.Stage switch
+        factors.Add(context.Stage switch
         {
             "IDEATION" => "self_harm.ideation",
             "INTENT" => "self_harm.intent",
@@ -61,51 +61,51 @@ public static class AlertPolicy
 
         if (context.Subject == "OTHER")
         {
-            mitigators.Add("subject.other");
-            return ("MEDIUM", mitigators);
+            factors.Add("subject.other");
+            return ("MEDIUM", factors);
         }
 
         if (context.Immediacy == "IMMEDIATE")
-            mitigators.Add("immediacy.immediate");
+            factors.Add("immediacy.immediate");
         else if (context.Immediacy == "POSSIBLE")
-            mitigators.Add("immediacy.possible");
+            factors.Add("immediacy.possible");
 
         if (context.Subject == "UNKNOWN")
-            return (context.Stage != "IDEATION" && context.Immediacy == "IMMEDIATE" ? "HIGH" : "MEDIUM", mitigators);
+            return (context.Stage != "IDEATION" && context.Immediacy == "IMMEDIATE" ? "HIGH" : "MEDIUM", factors);
 
         if (context.Stage == "PLAN" || (context.Stage == "INTENT" && context.Immediacy == "IMMEDIATE"))
-            return ("CRITICAL", mitigators);
+            return ("CRITICAL", factors);
 
-        return ("HIGH", mitigators);
+        return ("HIGH", factors);
     }
 
     private static (string? Level, List<string> Factors) CategoryLevel(string category, double score, double floor, LocalContext context)
     {
         if (score < floor)
         {
-            var level = score >= (floor - LowBand) ? "LOW" : (string?)null;
+            string? level = score >= (floor - LowBand) ? "LOW" : null;
             return (level, new List<string> { "model.signal" });
         }
 
         if (category == "SELF_HARM_SUICIDE")
             return SelfHarmLevel(context);
 
-        var levelV = "MEDIUM";
+        var categoryLevel = "MEDIUM";
         var factors = new List<string> { "model.signal" };
         if (HighCapable.Contains(category) && score >= Math.Min(0.95, floor + 0.12))
-            levelV = "HIGH";
+            categoryLevel = "HIGH";
 
-        if (category == "VIOLENCE_THREATS" && context.Immediacy == "IMMEDIATE" && levelV == "HIGH")
+        if (category == "VIOLENCE_THREATS" && context.Immediacy == "IMMEDIATE" && categoryLevel == "HIGH")
         {
             factors.Add("immediacy.immediate");
-            levelV = "CRITICAL";
+            categoryLevel = "CRITICAL";
         }
 
         // A non-direct context lowers the level, except for grooming.
         if (category != "PREDATORY_GROOMING" && ContextAnalysis.NonDirectContexts.Contains(context.Context))
-            levelV = Lower(levelV);
+            categoryLevel = Lower(categoryLevel);
 
-        return (levelV, factors);
+        return (categoryLevel, factors);
     }
 
     public static PolicyDecision Decide(PolicyInput input)
@@ -115,7 +115,7 @@ public static class AlertPolicy
             return PolicyDecision.Empty("uncalibrated_not_tester", false);
 
         (string Category, string Level, List<string> Factors)? chosen = null;
-        var reported = new List<(string, string)>();
+        var reported = new List<(string Category, string Level)>();
 
         foreach (var (category, score) in scores)
         {
@@ -141,7 +141,7 @@ public static class AlertPolicy
                     continue;
                 if (AlertLevel.Rank(level) == AlertLevel.Rank(chosen.Value.Level))
                 {
-                    if (!(score > (scores.TryGetValue(chosen.Value.Category, out var cs) ? cs : 0)))
+                    if (!(score > (scores.TryGetValue(chosen.Value.Category, out var chosenScore) ? chosenScore : 0)))
                         continue;
                 }
             }
@@ -152,9 +152,9 @@ public static class AlertPolicy
         if (chosen is null)
             return PolicyDecision.Empty("no_candidate", input.Calibrated);
 
-        var factorsV = new List<string>(chosen.Value.Factors);
+        var reasonCodes = new List<string>(chosen.Value.Factors);
         if (!input.Calibrated)
-            factorsV.Add("tester.uncalibrated"); // AFTER selection only
+            reasonCodes.Add("tester.uncalibrated"); // AFTER selection only
 
         var suppressed = false;
         var overridden = false;
@@ -164,7 +164,7 @@ public static class AlertPolicy
                 || (chosen.Value.Level == "HIGH" && input.Context.Immediacy == "IMMEDIATE"))
             {
                 overridden = true;
-                factorsV.Add("suppression.override");
+                reasonCodes.Add("suppression.override");
             }
             else
             {
@@ -173,15 +173,15 @@ public static class AlertPolicy
         }
 
         var others = reported
-            .Where(item => item.Item1 != chosen.Value.Category && AlertLevel.Rank(item.Item2) >= AlertLevel.Rank("MEDIUM"))
-            .Select(item => item.Item1)
+            .Where(item => item.Category != chosen.Value.Category && AlertLevel.Rank(item.Level) >= AlertLevel.Rank("MEDIUM"))
+            .Select(item => item.Category)
             .ToList();
 
         return new PolicyDecision(
             suppressed ? null : chosen.Value.Level,
             chosen.Value.Category,
             others,
-            factorsV,
+            reasonCodes,
             suppressed,
             overridden,
             input.Calibrated,
