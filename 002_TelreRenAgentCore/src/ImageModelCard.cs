@@ -140,7 +140,7 @@ public sealed record ImageModelCard
                 Text(measured, "evaluated_on") ?? "not stated"),
             Limitations = limitations,
             Sha256 = Text(root, "sha256")!.ToLowerInvariant(),
-            MeasuredByThisProject = root.TryGetProperty("measured_by_this_project", out var mbp) && mbp.ValueKind == JsonValueKind.True,
+            MeasuredByThisProject = root.TryGetProperty("measured_by_this_project", out var measuredHere) && measuredHere.ValueKind == JsonValueKind.True,
             Rollout = Text(root, "rollout") == "tester" ? "tester" : "production",
             LicenseReviewRequired = required,
             LicenseReviewApproved = approved

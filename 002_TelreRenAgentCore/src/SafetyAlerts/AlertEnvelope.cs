@@ -64,13 +64,13 @@ public static class AlertEnvelope
     public static List<SealedEnvelope> SealForAll(byte[] plaintext, IEnumerable<AlertRecipient> recipients,
         string eventId, string kind = "alert", int sequence = 0)
     {
-        var sealed_ = new List<SealedEnvelope>();
+        var envelopes = new List<SealedEnvelope>();
         foreach (var recipient in recipients)
         {
-            try { sealed_.Add(new SealedEnvelope(recipient.KeyId, Seal(plaintext, recipient, eventId, kind, sequence))); }
+            try { envelopes.Add(new SealedEnvelope(recipient.KeyId, Seal(plaintext, recipient, eventId, kind, sequence))); }
             catch (Exception ex) when (ex is CryptographicException or FormatException) { }
         }
-        return sealed_;
+        return envelopes;
     }
 
     public static byte[] Open(string raw, RSA privateKey)

@@ -47,9 +47,9 @@ public static class ContextAnalysis
 
     internal static string Normalise(string text)
     {
-        var culture = text.Replace("İ", "i", StringComparison.Ordinal).Replace("I", "i", StringComparison.Ordinal).ToLowerInvariant();
-        culture = culture.Replace('’', '\'').Replace('`', '\'');
-        return " " + Whitespace.Replace(culture, " ").Trim() + " ";
+        var lowered = text.Replace("İ", "i", StringComparison.Ordinal).Replace("I", "i", StringComparison.Ordinal).ToLowerInvariant();
+        lowered = lowered.Replace('’', '\'').Replace('`', '\'');
+        return " " + Whitespace.Replace(lowered, " ").Trim() + " ";
     }
 
     static bool Any(string text, IEnumerable<string> markers) => markers.Any(text.Contains);
