@@ -188,7 +188,7 @@ public static class DnsWire
         BinaryPrimitives.WriteUInt16BigEndian(message.AsSpan(4), 1);
         encoded.CopyTo(message, 12);
         BinaryPrimitives.WriteUInt16BigEndian(message.AsSpan(12 + encoded.Length), (ushort)qtype);
-        BinaryPrimitives.WriteUInt16BigEndian(message.AsSpan(14 + encoded.Length), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(message.AsSpan(14 + encoded.Length), ClassIn);
         return message;
     }
 

@@ -6,7 +6,7 @@ namespace TelreRen.Agent.Core;
 public sealed record EnforcementDecision(bool Allowed, EnforcementReason Reason, string? Label = null, int MinutesUsed = 0, int MinutesAllowed = 0)
 {
     public int MinutesRemaining => Math.Max(0, MinutesAllowed - MinutesUsed);
-};
+}
 
 /// <summary>
 /// The pure decision function: given the current enforcement plan, the app being launched, and how much

@@ -44,9 +44,9 @@ public sealed class ImageCategoryRegistry<TImage>
     public IReadOnlyList<ImageCategoryStatus> Status() =>
         ImageCategories
             .Select(category => _models.TryGetValue(category, out var model)
-                ? new ImageCategoryStatus(category, "supported", model.ModelId,
+                ? new ImageCategoryStatus(category, ImageCategoryState.Supported, model.ModelId,
                     model.Calibrated, model.LicenseCleared, null)
-                : new ImageCategoryStatus(category, "unsupported", null, false, true,
+                : new ImageCategoryStatus(category, ImageCategoryState.Unsupported, null, false, true,
                     NoModelReason))
             .ToList();
 
@@ -59,7 +59,7 @@ public sealed class ImageCategoryRegistry<TImage>
         {
             if (!_models.TryGetValue(category, out var model))
             {
-                verdicts[category] = new ImageCategoryResult(category, "unsupported", null);
+                verdicts[category] = new ImageCategoryResult(category, ImageCategoryState.Unsupported, null);
                 continue;
             }
 

@@ -202,13 +202,12 @@ public static class MediaTraversal
                 true, unreadable, 0, from.Sweep);
         }
 
-        var reachedIterationEnd = reachedEnd;
-        var next = reachedIterationEnd
+        var next = reachedEnd
             ? new TraversalCheckpoint(from.Sweep + 1, 0, null)
             : new TraversalCheckpoint(from.Sweep, start + entries.Count,
                 Digest(entries[^1]));
 
-        return new TraversalWindow(entries, next, reachedIterationEnd, unreadable, start,
+        return new TraversalWindow(entries, next, reachedEnd, unreadable, start,
             from.Sweep, drifted);
     }
 

@@ -105,8 +105,7 @@ public sealed class SourceDeletions
                 return 0;
             }
 
-            var seen = _sweepSeen;
-            var missing = _reported.Where(entry => entry.Value.Enrollment == enrollment && !seen.Contains(entry.Key)).ToList();
+            var missing = _reported.Where(entry => entry.Value.Enrollment == enrollment && !_sweepSeen.Contains(entry.Key)).ToList();
             if (missing.Count == 0)
             {
                 return 0;
