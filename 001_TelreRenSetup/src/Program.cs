@@ -133,8 +133,8 @@ internal static class Program
     internal static string DryRunPayload(DryRunSetupSystem system)
     {
         var root = Path.Combine(system.DataDirectory, "payload");
-        system.Files.Add(Path.Combine(root, "telreren-service.exe"));
-        system.Files.Add(Path.Combine(system.InstallDirectory, "telreren-session.exe"));
+        system.Files.Add(Path.Combine(root, Names.ServiceExe));
+        system.Files.Add(Path.Combine(system.InstallDirectory, Names.SessionExe));
         return root;
     }
 
@@ -216,7 +216,7 @@ internal static class Program
 
         // A file in use fails this step cleanly; killing the service or the helper to get past it
         // would be wrong, because an update is run until the work is done and not between them.
-        var installed = Path.Combine(system.InstallDirectory, "telreren-service.exe");
+        var installed = Path.Combine(system.InstallDirectory, Names.ServiceExe);
         var installedVersion = typeof(Program).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
         if (system.IsReal && installedVersion is not null && File.Exists(installed))
         {
@@ -257,11 +257,11 @@ internal static class Program
             }
 
             var api = system.IsReal
-                ? Environment.GetEnvironmentVariable("TELREREN_API", EnvironmentVariableTarget.Machine)
+                ? Environment.GetEnvironmentVariable(Names.ApiVariable, EnvironmentVariableTarget.Machine)
                 : null;
             api ??= "https://telreren-api.example";
 
-            var dnsBefore = system.FileExists(Path.Combine(system.DataDirectory, "dns-before-telreren.json"));
+            var dnsBefore = system.FileExists(Path.Combine(system.DataDirectory, DnsBackup.FileName));
             var installer = new Installer(
                 system,
                 new InstallOptions(

@@ -106,7 +106,7 @@ internal static class SelfTest
 
         Check("QR code renders as a picture", () =>
         {
-            using var picture = QrImage.Render("dry-run-sample-code-not-a-real-claim-token-0000", 6);
+            using var picture = QrImage.Render(LinkPage.SampleToken, 6);
             return picture.Width >= 150 && picture.GetPixel(0, 0).ToArgb() == System.Drawing.Color.White.ToArgb() ? null : "unexpected bitmap";
         });
 

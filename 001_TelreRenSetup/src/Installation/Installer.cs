@@ -46,15 +46,15 @@ internal sealed class Installer
 
     public string? SitesProblemDetail { get; private set; }
 
-    public string InstalledSetupPath => Path.Combine(_system.InstallDirectory, "TelreRenSetup.exe");
+    public string InstalledSetupPath => Path.Combine(_system.InstallDirectory, Names.SetupExe);
 
     public string InstalledAgentPath => AgentExe;
 
     public bool ModelsReady { get; private set; }
 
-    private string AgentExe => Path.Combine(_system.InstallDirectory, "telreren-agent.exe");
+    private string AgentExe => Path.Combine(_system.InstallDirectory, Names.AgentExe);
 
-    private string DnsRecordPath => Path.Combine(_system.DataDirectory, "dns-before-telreren.json");
+    private string DnsRecordPath => Path.Combine(_system.DataDirectory, DnsBackup.FileName);
 
     public IReadOnlyDictionary<string, object> UninstallValues() =>
         new Dictionary<string, object>
@@ -64,9 +64,9 @@ internal sealed class Installer
             ["InstallDate"] = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture),
             ["Publisher"] = "TelreRen",
             ["InstallLocation"] = _system.InstallDirectory,
-            ["DisplayIcon"] = Path.Combine(_system.InstallDirectory, "TelreRenSetup.exe"),
-            ["UninstallString"] = "\"" + Path.Combine(_system.InstallDirectory, "TelreRenSetup.exe") + "\" /uninstall",
-            ["ModifyPath"] = "\"" + Path.Combine(_system.InstallDirectory, "TelreRenSetup.exe") + "\"",
+            ["DisplayIcon"] = Path.Combine(_system.InstallDirectory, Names.SetupExe),
+            ["UninstallString"] = "\"" + Path.Combine(_system.InstallDirectory, Names.SetupExe) + "\" /uninstall",
+            ["ModifyPath"] = "\"" + Path.Combine(_system.InstallDirectory, Names.SetupExe) + "\"",
             ["NoModify"] = 0,
             ["NoRepair"] = 1,
             ["Comments"] = "Parental supervision a parent set up. Visible in Services as TelreRen."
@@ -76,7 +76,7 @@ internal sealed class Installer
 
     private StepOutcome CheckPayload()
     {
-        if (_options.PayloadDirectory is null || !_system.FileExists(Path.Combine(_options.PayloadDirectory, "telreren-service.exe")))
+        if (_options.PayloadDirectory is null || !_system.FileExists(Path.Combine(_options.PayloadDirectory, Names.ServiceExe)))
         {
             return StepOutcome.Fail(
                 "This setup program carries no TelreRen files (a development build). Build it with "
@@ -164,7 +164,7 @@ internal sealed class Installer
                 // so the copy has to merge rather than refuse the directory being there.
                 _system.CopyDirectory(_options.PayloadDirectory!, _system.InstallDirectory);
 
-                var destination = Path.Combine(_system.InstallDirectory, "TelreRenSetup.exe");
+                var destination = Path.Combine(_system.InstallDirectory, Names.SetupExe);
                 var source = _options.SetupExecutable;
 
                 if (source is not null
@@ -284,7 +284,7 @@ internal sealed class Installer
 
     private StepOutcome SetApiVariable()
     {
-        _system.SetMachineVariable("TELREREN_API", _options.ApiUrl.Trim());
+        _system.SetMachineVariable(Names.ApiVariable, _options.ApiUrl.Trim());
         _log("Server address set to " + _options.ApiUrl.Trim() + ".");
         return StepOutcome.Done(_options.ApiUrl.Trim());
     }
@@ -343,7 +343,7 @@ internal sealed class Installer
 
     private StepOutcome StartService()
     {
-        var imagePath = Path.Combine(_system.InstallDirectory, "telreren-service.exe");
+        var imagePath = Path.Combine(_system.InstallDirectory, Names.ServiceExe);
 
         if (_system.QueryService() == ServiceState.Missing)
         {
@@ -383,7 +383,7 @@ internal sealed class Installer
 
     private async Task<StepOutcome> HelperAsync(CancellationToken cancellation)
     {
-        var helper = Path.Combine(_system.InstallDirectory, "telreren-session.exe");
+        var helper = Path.Combine(_system.InstallDirectory, Names.SessionExe);
 
         if (!_system.FileExists(helper) && _system.IsReal)
         {
@@ -428,7 +428,7 @@ internal sealed class Installer
     }
 
     private static bool IsHelper(RunningImage process) =>
-        string.Equals(Path.GetFileName(process.Image), "telreren-session.exe", StringComparison.OrdinalIgnoreCase);
+        string.Equals(Path.GetFileName(process.Image), Names.SessionExe, StringComparison.OrdinalIgnoreCase);
 
     private async Task<StepOutcome> FilterAsync(CancellationToken cancellation)
     {

@@ -8,27 +8,27 @@ internal static class ServiceCommands
 
     public static IReadOnlyList<string> Create(string serviceExe) =>
     [
-        "create", "TelreRen", "binPath=", "\"" + serviceExe + "\"", "start=", "auto", "DisplayName=", "TelreRen",
+        "create", Names.Service, "binPath=", "\"" + serviceExe + "\"", "start=", "auto", "DisplayName=", "TelreRen",
     ];
 
     public static IReadOnlyList<string> Describe() =>
     [
         "description",
-        "TelreRen",
-        "TelreRen parental supervision. Applies the rules a parent set, and reports activity to them.",
+        Names.Service,
+        Names.ServiceDescription,
     ];
 
     public static IReadOnlyList<string> Failure() =>
     [
         "failure",
-        "TelreRen",
+        Names.Service,
         "reset=",
         "86400",
         "actions=",
         "restart/60000/restart/60000/restart/600000",
     ];
 
-    public static IReadOnlyList<string> FailureFlag() => ["failureflag", "TelreRen", "1"];
+    public static IReadOnlyList<string> FailureFlag() => ["failureflag", Names.Service, "1"];
 
-    public static IReadOnlyList<string> Delete() => ["delete", "TelreRen"];
+    public static IReadOnlyList<string> Delete() => ["delete", Names.Service];
 }

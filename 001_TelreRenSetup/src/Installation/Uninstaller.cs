@@ -43,7 +43,7 @@ internal sealed class Uninstaller
         }
 
         // A service process still running after the stop is ended so that its files are released.
-        foreach (RunningImage project in _system.ProcessesUnder(_system.InstallDirectory).Where(item => string.Equals(Path.GetFileName(item.Image), "telreren-service.exe", StringComparison.OrdinalIgnoreCase)))
+        foreach (RunningImage project in _system.ProcessesUnder(_system.InstallDirectory).Where(item => string.Equals(Path.GetFileName(item.Image), Names.ServiceExe, StringComparison.OrdinalIgnoreCase)))
         {
             _system.Kill(project.ProcessId, TimeSpan.FromSeconds(30));
         }
@@ -54,7 +54,7 @@ internal sealed class Uninstaller
 
     private StepOutcome RestoreDns()
     {
-        string backup = Path.Combine(_system.DataDirectory, "dns-before-telreren.json");
+        string backup = Path.Combine(_system.DataDirectory, DnsBackup.FileName);
         var warnings = new List<string>();
         IReadOnlyList<DnsAdapter> previous;
         try { previous = DnsBackup.Read(backup); }
@@ -152,7 +152,7 @@ internal sealed class Uninstaller
 
     private StepOutcome RemoveSettings()
     {
-        _system.SetMachineVariable("TELREREN_API", null);
+        _system.SetMachineVariable(Names.ApiVariable, null);
         _system.DeleteUninstallEntry();
         return StepOutcome.Done();
     }

@@ -30,8 +30,8 @@ internal sealed class DonePage : WizardPage
             == ServiceState.Running;
         var models = installer?.ModelsReady == true
             || await Task.Run(system.ModelsVerified).ConfigureAwait(true);
-        var setupPath = Path.Combine(system.InstallDirectory, "TelreRenSetup.exe");
-        var agentPath = Path.Combine(system.InstallDirectory, "telreren-agent.exe");
+        var setupPath = Path.Combine(system.InstallDirectory, Names.SetupExe);
+        var agentPath = Path.Combine(system.InstallDirectory, Names.AgentExe);
 
         var lines = new List<string>
         {
