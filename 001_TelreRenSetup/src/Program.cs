@@ -59,7 +59,7 @@ internal static class Program
         var maintenance = Maintenance.Detect(system);
         if (maintenance.Present)
         {
-            using var dialog = new MaintenanceForm(maintenance, Maintenance.ThisVersion(), system.IsReal is false);
+            using var dialog = new MaintenanceForm(maintenance, Maintenance.ThisVersion(), !system.IsReal);
             dialog.ShowDialog();
             switch (dialog.Choice)
             {

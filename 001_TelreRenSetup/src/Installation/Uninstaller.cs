@@ -43,9 +43,9 @@ internal sealed class Uninstaller
         }
 
         // A service process still running after the stop is ended so that its files are released.
-        foreach (RunningImage project in _system.ProcessesUnder(_system.InstallDirectory).Where(item => string.Equals(Path.GetFileName(item.Image), Names.ServiceExe, StringComparison.OrdinalIgnoreCase)))
+        foreach (RunningImage process in _system.ProcessesUnder(_system.InstallDirectory).Where(item => string.Equals(Path.GetFileName(item.Image), Names.ServiceExe, StringComparison.OrdinalIgnoreCase)))
         {
-            _system.Kill(project.ProcessId, TimeSpan.FromSeconds(30));
+            _system.Kill(process.ProcessId, TimeSpan.FromSeconds(30));
         }
 
         ProcessResult outcome = _system.Run(ServiceCommands.Sc, ServiceCommands.Delete(), TimeSpan.FromSeconds(30));
@@ -121,10 +121,10 @@ internal sealed class Uninstaller
         }
 
         // Anything still running from the install directory keeps its files locked, so it is ended before they are removed.
-        foreach (RunningImage project in _system.ProcessesUnder(_system.InstallDirectory))
+        foreach (RunningImage process in _system.ProcessesUnder(_system.InstallDirectory))
         {
-            _system.Kill(project.ProcessId, TimeSpan.FromSeconds(10));
-            _log($"Stopped {Path.GetFileName(project.Image)} (pid {project.ProcessId}).");
+            _system.Kill(process.ProcessId, TimeSpan.FromSeconds(10));
+            _log($"Stopped {Path.GetFileName(process.Image)} (pid {process.ProcessId}).");
         }
         return StepOutcome.Done();
     }

@@ -87,7 +87,7 @@ internal sealed class InstallingPage : WizardPage
         Context.Installed || Context.Installer == null
             ? null
             : (_steps.Items.Cast<ListViewItem>()
-                      .Where(item => item.Tag is StepStatus s && s is StepStatus.Failed or StepStatus.Pending or StepStatus.Running)
+                      .Where(item => item.Tag is StepStatus.Failed or StepStatus.Pending or StepStatus.Running)
                       .Select(item => item.Text)
                       .ToArray() is { Length: > 0 } missing
                 ? Strings.Format("installing.partial", string.Join("; ", missing))

@@ -132,10 +132,10 @@ internal sealed class WizardForm : Form
         // state it had got to. A warning is shown rather than installer cleanup.
         if (!_finished && _index >= 0)
         {
-            var missing = Current.ClosingWarning;
-            if (missing != null && MessageBox.Show(
+            var warning = Current.ClosingWarning;
+            if (warning != null && MessageBox.Show(
                     this,
-                    missing,
+                    warning,
                     Strings.Get("installing.partialTitle"),
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning) != DialogResult.Yes)
