@@ -6,4 +6,4 @@ export MONO_IOMAP=all
 dotnet build TelreRen.slnx
 # The setup's tests run on net48 through Mono; its forms need a display, which Xvfb gives.
 xvfb-run -a dotnet test TelreRen.slnx --no-build
-xvfb-run -a mono 001_TelreRenSetup/bin/Debug/net48/TelreRenSetup.exe --self-test
+xvfb-run -a mono src/TelreRen.Setup/bin/Debug/net48/TelreRenSetup.exe --self-test
